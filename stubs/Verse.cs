@@ -72,9 +72,9 @@ namespace Verse
     {
         public static void Look<T>(ref T value, string label, T defaultValue = default(T))
         {
-            var e = Scribe.node.Element(label);
             if (Scribe.mode == LoadSaveMode.Saving) Scribe.node.Add(new XElement(label, value));
-            else if (Scribe.mode == LoadSaveMode.LoadingVars) value = e == null ? defaultValue : (T)Convert.ChangeType(e.Value, typeof(T));
+            else if (Scribe.mode == LoadSaveMode.LoadingVars)
+                value = Scribe.node.Element(label) is XElement e ? (T)Convert.ChangeType(e.Value, typeof(T)) : defaultValue;
         }
     }
 
