@@ -51,6 +51,10 @@ namespace ForceBedRest
         /// </summary>
         private Dictionary<Pawn, ForceBedRestData> pawnData = new Dictionary<Pawn, ForceBedRestData>();
 
+        // Kept between load passes: saved pawns resolve only in ResolvingCrossRefs.
+        private List<Pawn> pawns;
+        private List<ForceBedRestData> values;
+
         public ForceBedRestMapComponent(Map map) : base(map)
         {
         }
@@ -75,11 +79,10 @@ namespace ForceBedRest
 
             // These lists are filled here only when saving; when loading, Scribe_Collections fills
             // them from the save.
-            List<Pawn> pawns = new List<Pawn>();
-            List<ForceBedRestData> values = new List<ForceBedRestData>();
-
             if (Scribe.mode == LoadSaveMode.Saving)
             {
+                pawns = new List<Pawn>();
+                values = new List<ForceBedRestData>();
                 foreach (var kv in pawnData)
                 {
                     // Null keys are skipped for both lists together, so index i in each list still
@@ -97,7 +100,7 @@ namespace ForceBedRest
             Scribe_Collections.Look(ref pawns, "forceBedRestPawns", LookMode.Reference);
             Scribe_Collections.Look(ref values, "forceBedRestValues", LookMode.Deep);
 
-            if (Scribe.mode == LoadSaveMode.LoadingVars)
+            if (Scribe.mode == LoadSaveMode.ResolvingCrossRefs)
             {
                 pawnData = new Dictionary<Pawn, ForceBedRestData>();
                 if (pawns != null && values != null)

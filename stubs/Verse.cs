@@ -17,7 +17,6 @@ namespace Verse
     {
         public static IEnumerable<Type> AllTypes => AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes());
 
-        // Runs the static constructors of the marked types, as the game does after loading mods.
         public static void CallAll()
         {
             foreach (var t in AllTypes.Where(t => t.IsDefined(typeof(StaticConstructorOnStartupAttribute), false)))
@@ -38,7 +37,7 @@ namespace Verse
 
     public interface IExposable { void ExposeData(); }
 
-    public enum LoadSaveMode { Inactive, Saving, LoadingVars }
+    public enum LoadSaveMode { Inactive, Saving, LoadingVars, ResolvingCrossRefs }
 
     public enum LookMode { Deep, Reference }
 
@@ -50,7 +49,7 @@ namespace Verse
 
         public static void SaveMap(Map map, string path) => ExposeComponents(map, LoadSaveMode.Saving, new XElement("map")).Save(path);
 
-        public static void LoadMap(Map map, string path) => ExposeComponents(map, LoadSaveMode.LoadingVars, XElement.Load(path));
+        public static void LoadMap(Map map, string path) => ExposeComponents(map, LoadSaveMode.ResolvingCrossRefs, ExposeComponents(map, LoadSaveMode.LoadingVars, XElement.Load(path)));
 
         static XElement ExposeComponents(Map map, LoadSaveMode mode, XElement root)
         {
@@ -80,7 +79,7 @@ namespace Verse
 
     public static class Scribe_Collections
     {
-        // Saves Deep items through their ExposeData and references as ThingIDs, resolved on loading.
+        // Saves Deep items through their ExposeData and references as ThingIDs, resolved in a later pass.
         public static void Look<T>(ref List<T> list, string label, LookMode lookMode)
         {
             var parent = Scribe.node;
@@ -95,7 +94,7 @@ namespace Verse
                     else ((IExposable)item).ExposeData();
                 }
             }
-            else if (Scribe.mode == LoadSaveMode.LoadingVars)
+            else if (Scribe.mode != LoadSaveMode.Saving && (lookMode == LookMode.Reference) == (Scribe.mode == LoadSaveMode.ResolvingCrossRefs))
             {
                 list = parent.Element(label)?.Elements("li").Select(li =>
                 {
@@ -115,7 +114,6 @@ namespace Verse
         public List<Thing> things = new List<Thing>();
         public List<MapComponent> components;
 
-        // Creates one instance of every MapComponent subclass in the loaded assemblies.
         public Map()
         {
             components = StaticConstructorOnStartupUtility.AllTypes.Where(t => t.IsSubclassOf(typeof(MapComponent)) && !t.IsAbstract)
