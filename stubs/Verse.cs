@@ -94,7 +94,7 @@ namespace Verse
                     else ((IExposable)item).ExposeData();
                 }
             }
-            else if (Scribe.mode != LoadSaveMode.Saving && (lookMode == LookMode.Reference) == (Scribe.mode == LoadSaveMode.ResolvingCrossRefs))
+            else if (Scribe.mode == (lookMode == LookMode.Reference ? LoadSaveMode.ResolvingCrossRefs : LoadSaveMode.LoadingVars))
             {
                 list = parent.Element(label)?.Elements("li").Select(li =>
                 {
